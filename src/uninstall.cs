@@ -148,7 +148,11 @@ static class Uninstall
         var targets = DataTargets();
 
         var ask = new AskForm(targets);
-        if (ask.ShowDialog() != DialogResult.OK)
+        DialogResult answer = ask.ShowDialog();
+        // Disposed at once: Mono crashes on exit when it finalizes the confirmation box this
+        // dialog owns.
+        ask.Dispose();
+        if (answer != DialogResult.OK)
         {
             Log("Annullata");
             // Exit code 2 means the user cancelled and nothing was touched.
