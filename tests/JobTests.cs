@@ -71,20 +71,17 @@ public class JobTests
             box.Write("home/.config/backupc.it/BackupCare+/pairing.json", "x");
             box.Write("home/.config/backupc.it/Other/keep.txt", "x");
             box.Write("home/.config/it.backupcare/backupcare/prefs.xml", "x");
-            box.Start();
-            Sandbox.Click("^Also delete the backups and data$");
-            string warning = Sandbox.Text("^Warning: ");
-            Assert.Contains(box.At("prog/dati"), warning);
-            Assert.Contains(box.At("home/BackupCare+"), warning);
-            Assert.DoesNotContain(".config", warning);
-            Sandbox.Click("^Also delete the backups and data$");
-            Assert.True(Sandbox.Within(5, () => !Sandbox.Shown("^Warning: ")));
-            Sandbox.Click("^Also delete the backups and data$");
-            Sandbox.Click("^Uninstall$");
-            Sandbox.Click("^Yes$");
-            Sandbox.Click("^OK$");
+            box.DeleteAllFromDialog(() =>
+            {
+                string warning = Sandbox.Text("^Warning: ");
+                Assert.Contains(box.At("prog/dati"), warning);
+                Assert.Contains(box.At("home/BackupCare+"), warning);
+                Assert.DoesNotContain(".config", warning);
+                Sandbox.Click("^Also delete the backups and data$");
+                Assert.True(Sandbox.Within(5, () => !Sandbox.Shown("^Warning: ")));
+                Sandbox.Click("^Also delete the backups and data$");
+            });
 
-            Assert.Equal(0, box.Exit());
             Assert.False(File.Exists(box.At("prog/backupcare.exe")));
             Assert.False(Directory.Exists(box.At("prog/dati")));
             Assert.False(Directory.Exists(box.At("home/BackupCare+")));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -115,11 +114,12 @@ public sealed class Sandbox : IDisposable
         return Exit();
     }
 
-    // Ticks the box, confirms with Yes and closes the final message.
-    public void DeleteAllFromDialog()
+    // Ticks the box, does what is given with the dialog, confirms with Yes and closes the final message.
+    public void DeleteAllFromDialog(Action whileTicked = null)
     {
         Start();
         Click("^Also delete the backups and data$");
+        whileTicked?.Invoke();
         Click("^Uninstall$");
         Click("^Yes$");
         Click("^OK$");
