@@ -402,24 +402,28 @@ static class Uninstall
         }
 
         // Questo programma e la sua cartella (se vuota) si tolgono dopo la sua uscita.
-        try
+        // Started only as this process exits, however long the final message stays open.
+        AppDomain.CurrentDomain.ProcessExit += delegate
         {
-            // The ping sends 3 echoes about one second apart, a wait of roughly 2 seconds, so this
-            // process has exited before del runs; a running exe cannot be deleted. cmd works from
-            // the temp folder so it does not hold dir open, and rmdir without /s removes dir only
-            // if it is already empty.
-            string cmd = "/c ping -n 3 127.0.0.1 >nul & del /f /q \"" + Application.ExecutablePath + "\" & rmdir \"" + dir + "\"";
-            Process.Start(new ProcessStartInfo("cmd.exe", cmd)
+            try
             {
-                CreateNoWindow = true,
-                UseShellExecute = false,
-                WorkingDirectory = Path.GetTempPath()
-            });
-        }
-        catch (Exception e)
-        {
-            Log("Pulizia finale: " + e.Message);
-        }
+                // The ping sends 3 echoes about one second apart, a wait of roughly 2 seconds, so this
+                // process has exited before del runs; a running exe cannot be deleted. cmd works from
+                // the temp folder so it does not hold dir open, and rmdir without /s removes dir only
+                // if it is already empty.
+                string cmd = "/c ping -n 3 127.0.0.1 >nul & del /f /q \"" + Application.ExecutablePath + "\" & rmdir \"" + dir + "\"";
+                Process.Start(new ProcessStartInfo("cmd.exe", cmd)
+                {
+                    CreateNoWindow = true,
+                    UseShellExecute = false,
+                    WorkingDirectory = Path.GetTempPath()
+                });
+            }
+            catch (Exception e)
+            {
+                Log("Pulizia finale: " + e.Message);
+            }
+        };
         Log("Fatto");
         return left;
     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 // One test a job of the uninstaller, run as its users run it: uninstall.exe in the program folder,
@@ -189,6 +190,20 @@ public class JobTests
             Assert.Equal(0, box.Run("/s"));
 
             Assert.True(File.Exists(box.At("prog/uninstall.exe")));
+            Assert.True(Sandbox.Within(10, () => !Directory.Exists(box.Prog)));
+        }
+        using (var box = new Sandbox())
+        {
+            // From the dialog it waits for the exit too, however long the final message stays open.
+            Directory.Delete(box.At("prog/dati"), true);
+            box.Start();
+            Sandbox.Click("^Uninstall$");
+            Sandbox.Window("^OK$");
+            Thread.Sleep(4000);
+            Assert.True(File.Exists(box.At("prog/uninstall.exe")));
+            Sandbox.Click("^OK$");
+
+            Assert.Equal(0, box.Exit());
             Assert.True(Sandbox.Within(10, () => !Directory.Exists(box.Prog)));
         }
     }
