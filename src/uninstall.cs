@@ -581,7 +581,7 @@ static class Uninstall
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            var w = new FlowLayoutPanel
+            var panel = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.TopDown,
                 AutoSize = true,
@@ -599,11 +599,11 @@ static class Uninstall
 
             var question = label(S("question"));
             question.Font = new Font(Font.FontFamily, Font.Size * 1.25f, FontStyle.Bold);
-            w.Controls.Add(question);
-            w.Controls.Add(label(S("keep")));
+            panel.Controls.Add(question);
+            panel.Controls.Add(label(S("keep")));
 
             box = new CheckBox { Text = S("box"), AutoSize = true, Checked = false, Margin = new Padding(0, 4, 0, 4) };
-            w.Controls.Add(box);
+            panel.Controls.Add(box);
 
             // The same list of folders appears in the red warning and in the second confirmation,
             // so the user sees twice what will go.
@@ -611,7 +611,7 @@ static class Uninstall
             var warn = label(S("warn") + "\n" + shown);
             warn.ForeColor = Color.Firebrick;
             warn.Visible = false;
-            w.Controls.Add(warn);
+            panel.Controls.Add(warn);
             // The warning is visible only while the box is ticked; with AutoSize the window grows
             // and shrinks with it.
             box.CheckedChanged += delegate { warn.Visible = box.Checked; };
@@ -640,9 +640,9 @@ static class Uninstall
             };
             row.Controls.Add(cancel);
             row.Controls.Add(ok);
-            w.Controls.Add(row);
+            panel.Controls.Add(row);
 
-            Controls.Add(w);
+            Controls.Add(panel);
             AcceptButton = ok;
             CancelButton = cancel;
             // Initial focus is on Cancel, so a stray key press does not start the uninstall.
